@@ -85,29 +85,31 @@ namespace NinjaWebSite
         protected void btnGetServices_Click(object sender, EventArgs e)
         {
             // Create web request for services
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://management.core.windows.net/"+this.txtSubId.Text+"/services/hostedservices");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(RoleEnvironment.GetConfigurationSettingValue("ServiceManagementUrl")+this.txtSubId.Text+"/services/hostedservices");
             request.Headers.Add("x-ms-version:2009-10-01");           
 
             // Add certificate to request
-			request.ClientCertificates.Add(X509Certificate.CreateFromCertFile("C:\\Users\\mibelia\\Documents\\awesomedev.cer"));
+			request.ClientCertificates.Add(X509Certificate.CreateFromCertFile(RoleEnvironment.GetConfigurationSettingValue("ServiceManagementCertificate")));
             
 			// Get response
             Stream responseStream = request.GetResponse().GetResponseStream();
             
 			XDocument document = XDocument.Parse(new StreamReader(responseStream).ReadToEnd());
+			responseStream.Close();
             this.litServicesList.Text = "services<br />" + document.ToString();
 
 			// Create web request for storage
-            HttpWebRequest request2 = (HttpWebRequest)WebRequest.Create("https://management.core.windows.net/"+this.txtSubId.Text+"/services/storageservices");
+            HttpWebRequest request2 = (HttpWebRequest)WebRequest.Create(RoleEnvironment.GetConfigurationSettingValue("ServiceManagementUrl")+this.txtSubId.Text+"/services/storageservices");
             request2.Headers.Add("x-ms-version:2009-10-01");           
 
             // Add certificate to request
-			request2.ClientCertificates.Add(X509Certificate.CreateFromCertFile("C:\\Users\\mibelia\\Documents\\awesomedev.cer"));
+			request2.ClientCertificates.Add(X509Certificate.CreateFromCertFile(RoleEnvironment.GetConfigurationSettingValue("ServiceManagementCertificate")));
             
 			// Get response
             Stream response2Stream = request2.GetResponse().GetResponseStream();
             
 			XDocument document2 = XDocument.Parse(new StreamReader(response2Stream).ReadToEnd());
+			response2Stream.Close();
             this.litServicesList.Text = this.litServicesList.Text + "<br />storage accounts<br />" + document2.ToString();
 
         }

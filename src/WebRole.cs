@@ -24,6 +24,7 @@ namespace NinjaWebSite
 			diagnosticMonitorConfiguration.PerformanceCounters.ScheduledTransferPeriod = TimeSpan.FromMinutes(1.0);
 			diagnosticMonitorConfiguration.DiagnosticInfrastructureLogs.ScheduledTransferPeriod = TimeSpan.FromMinutes(0.0);
 			DiagnosticMonitor.Start("DiagnosticsConnectionString", diagnosticMonitorConfiguration);
+			RoleEnvironment.Changing += this.RoleEnvironmentChanging;
           
 			return base.OnStart();
 		}
