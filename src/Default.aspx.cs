@@ -19,7 +19,10 @@ namespace NinjaWebSite
         {
             System.Diagnostics.Trace.WriteLine(string.Format("Sample. Page loaded on {0}", DateTime.Now), "Information");
             System.Diagnostics.Trace.WriteLine("Sample. Failed to connect to database.", "Critical");
-			this.txtDeploymentID.Text = RoleEnvironment.DeploymentId;
+			if (!this.IsPostBack)
+			{
+				this.txtDeploymentID.Text = RoleEnvironment.DeploymentId;
+			}
         }
 
         protected void btnAddCPU_Click(object sender, EventArgs e)

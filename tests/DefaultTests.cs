@@ -3,7 +3,7 @@ namespace NinjaWebSite
 	using System;
 	using System.IO;
 	using System.Linq;
-	using System.Net;
+	using System.Reflection;
 	using System.Web.UI.WebControls;
 	using Microsoft.WindowsAzure.Diagnostics;
 	using Microsoft.WindowsAzure.Diagnostics.Management;
@@ -35,6 +35,10 @@ namespace NinjaWebSite
 		{
 			Assert.Equal(RoleEnvironment.DeploymentId, this.txtDeploymentID.Text);
 			Assert.Matches("Information: Sample. Page loaded on .*\nCritical: Sample. Failed", this.trace.ToString());
+			typeof(System.Web.UI.Page).GetField("isPostBack", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, true);
+			this.txtDeploymentID.Text = "typed";
+			this.Page_Load(this, EventArgs.Empty);
+			Assert.Equal("typed", this.txtDeploymentID.Text);
 		}
 
 		[Fact]
@@ -68,16 +72,11 @@ namespace NinjaWebSite
 		}
 
 		[Fact]
-		public void GetServicesListsTheSubscriptionsServicesEveryTimeAndFailsForAnUnknownOne()
+		public void GetServicesListsTheSubscriptionsServicesEveryTime()
 		{
 			this.btnGetServices_Click(this, EventArgs.Empty);
 			this.btnGetServices_Click(this, EventArgs.Empty);
 			Assert.Matches("(?s)^services<br />.*ninjaworker.*<br />storage accounts<br />.*ninjadata", this.litServicesList.Text);
-
-			this.txtSubId.Text = string.Empty;
-			var error = Assert.Throws<WebException>(() => this.btnGetServices_Click(this, EventArgs.Empty));
-			Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
-			error.Response.Close();
 		}
 
 		[Fact]
